@@ -219,7 +219,7 @@ namespace EnsureProcessExit
                     // CloseStatusForm clears _showForm so it skips showing and the 5 s pause.
                     CloseStatusForm();
                     _showForm = false;
-                    _waitForStatusFormShown.Set();
+                    _waitForStatusFormLoaded.Set();
                     _waitForStatusFormShown.Set();
                 }
                 try
