@@ -373,8 +373,18 @@ namespace EnsureProcessExit
                 var msg = string.Format("Process #{0} - {1} did not exit within {2} seconds, forcing termination now", _processId, _processName, _secondsToTermination);
                 Console.WriteLine(msg);
                 Trace.WriteLine(msg, DebugName);
-                // The event source is the class name, "EnsureProcessExitApp".
-                EventLog.WriteEntry(this.GetType().Name, msg, EventLogEntryType.Warning);
+                // The event source is the class name, "EnsureProcessExitApp". A log that can't be
+                // written is reported, and the process is killed all the same.
+                try
+                {
+                    EventLog.WriteEntry(this.GetType().Name, msg, EventLogEntryType.Warning);
+                }
+                catch (Exception e)
+                {
+                    var logMsg = string.Format("{0} writing to the event log: {1}", e.GetType().Name, e.Message);
+                    Console.WriteLine(logMsg);
+                    Trace.WriteLine(logMsg, DebugName);
+                }
                 targetProc.Kill();
             }
         }

@@ -89,6 +89,22 @@ namespace EnsureProcessExit.Tests
                 KillQuietly(child);
                 if (Directory.Exists(logFolder)) { Directory.Delete(logFolder, true); }
             }
+
+            // A log that can't be written (its folder is a file) must not keep the process alive.
+            var logFile = Path.GetTempFileName();
+            child = StartSleep(60);
+            try
+            {
+                var env = new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + logFile } };
+                var output = RunApp(string.Format("-pid {0} -name sleep -sec 1 -show", child.Id), env);
+                Assert.Contains("writing to the event log", output);
+                Assert.True(child.WaitForExit(5000), "child was not killed when the log failed");
+            }
+            finally
+            {
+                KillQuietly(child);
+                File.Delete(logFile);
+            }
         }
 
         [Fact]
