@@ -70,7 +70,7 @@ namespace EnsureProcessExit
                  ProcessNameTextBox.Text = procName;
                  HasExitedCheckBox.Checked = hasExited;
                  CpuTimeTextBox.Text = processorTime.ToString();
-                 ElapsedTimeBar.Maximum = (int)maxCount;
+                 ElapsedTimeBar.Maximum = maxCount;
                  ElapsedTimeBar.Minimum = 0;
                  // Elapsed time can pass the limit by up to one 200 ms poll, so it is clamped; a
                  // value above Maximum would throw.

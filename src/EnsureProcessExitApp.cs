@@ -105,8 +105,7 @@ namespace EnsureProcessExit
 
             if (waitSeconds > 0)
             {
-                int ms = 1000 * waitSeconds;
-                Thread.Sleep(ms);
+                Thread.Sleep(1000 * waitSeconds);
             }
 
             // Runs after the debug wait so a debugger can also see the usage path; a missing pid
