@@ -75,7 +75,7 @@ namespace EnsureProcessExit
                  // Elapsed time can pass the limit by up to one 200 ms poll, so it is clamped; a
                  // value above Maximum would throw.
                  ElapsedTimeBar.Value = elapsedCount > maxCount ? maxCount : elapsedCount;
-                 ElapsedTimeSummaryTestBox.Text = string.Format("{0} of {1} seconds", elapsedSeconds.ToString("0.00"), termSeconds);
+                 ElapsedTimeSummaryTextBox.Text = string.Format("{0} of {1} seconds", elapsedSeconds.ToString("0.00"), termSeconds);
                  this.Refresh();
              });
         }
@@ -127,7 +127,7 @@ namespace EnsureProcessExit
             this.StatusLabel = new System.Windows.Forms.Label();
             this.StatusTextBox = new System.Windows.Forms.TextBox();
             this.ElapsedTimeBar = new System.Windows.Forms.ProgressBar();
-            this.ElapsedTimeSummaryTestBox = new System.Windows.Forms.TextBox();
+            this.ElapsedTimeSummaryTextBox = new System.Windows.Forms.TextBox();
             this.ProcessIdLabel = new System.Windows.Forms.Label();
             this.ProcessNameLabel = new System.Windows.Forms.Label();
             this.HasExitedCheckBox = new System.Windows.Forms.CheckBox();
@@ -162,15 +162,15 @@ namespace EnsureProcessExit
             this.ElapsedTimeBar.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
             this.ElapsedTimeBar.TabIndex = 2;
             // 
-            // ElapsedTimeSummaryTestBox
+            // ElapsedTimeSummaryTextBox
             // 
-            this.ElapsedTimeSummaryTestBox.BorderStyle = System.Windows.Forms.BorderStyle.None;
-            this.ElapsedTimeSummaryTestBox.Location = new System.Drawing.Point(12, 138);
-            this.ElapsedTimeSummaryTestBox.Name = "ElapsedTimeSummaryTestBox";
-            this.ElapsedTimeSummaryTestBox.ReadOnly = true;
-            this.ElapsedTimeSummaryTestBox.Size = new System.Drawing.Size(436, 13);
-            this.ElapsedTimeSummaryTestBox.TabIndex = 3;
-            this.ElapsedTimeSummaryTestBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+            this.ElapsedTimeSummaryTextBox.BorderStyle = System.Windows.Forms.BorderStyle.None;
+            this.ElapsedTimeSummaryTextBox.Location = new System.Drawing.Point(12, 138);
+            this.ElapsedTimeSummaryTextBox.Name = "ElapsedTimeSummaryTextBox";
+            this.ElapsedTimeSummaryTextBox.ReadOnly = true;
+            this.ElapsedTimeSummaryTextBox.Size = new System.Drawing.Size(436, 13);
+            this.ElapsedTimeSummaryTextBox.TabIndex = 3;
+            this.ElapsedTimeSummaryTextBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             // 
             // ProcessIdLabel
             // 
@@ -246,7 +246,7 @@ namespace EnsureProcessExit
             this.Controls.Add(this.HasExitedCheckBox);
             this.Controls.Add(this.ProcessNameLabel);
             this.Controls.Add(this.ProcessIdLabel);
-            this.Controls.Add(this.ElapsedTimeSummaryTestBox);
+            this.Controls.Add(this.ElapsedTimeSummaryTextBox);
             this.Controls.Add(this.ElapsedTimeBar);
             this.Controls.Add(this.StatusTextBox);
             this.Controls.Add(this.StatusLabel);
@@ -261,7 +261,7 @@ namespace EnsureProcessExit
         private System.Windows.Forms.Label StatusLabel;
         private System.Windows.Forms.TextBox StatusTextBox;
         private System.Windows.Forms.ProgressBar ElapsedTimeBar;
-        private System.Windows.Forms.TextBox ElapsedTimeSummaryTestBox;
+        private System.Windows.Forms.TextBox ElapsedTimeSummaryTextBox;
         private System.Windows.Forms.Label ProcessIdLabel;
         private System.Windows.Forms.Label ProcessNameLabel;
         private System.Windows.Forms.CheckBox HasExitedCheckBox;
