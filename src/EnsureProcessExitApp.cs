@@ -231,9 +231,9 @@ namespace EnsureProcessExit
                     e = e.Flatten();
                     var sb = new StringBuilder();
                     sb.AppendLine("AggregateException received from PerformProcessExitCheck()");
-                    foreach(var interior in e.InnerExceptions)
+                    foreach(var inner in e.InnerExceptions)
                     {
-                        sb.AppendFormat("    {0}: {1}", interior.GetType().Name, interior.Message);
+                        sb.AppendFormat("    {0}: {1}", inner.GetType().Name, inner.Message);
                         sb.AppendLine();
                     }
                     Console.Write(sb.ToString());
